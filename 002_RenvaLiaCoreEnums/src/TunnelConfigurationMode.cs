@@ -1,0 +1,10 @@
+namespace RenvaLia.Core.Enums;
+
+public enum TunnelConfigurationMode
+{
+    /// <summary>
+    /// Production is 0, so an unset mode falls back to Production.
+    /// </summary>
+    Production,
+    Development
+}
