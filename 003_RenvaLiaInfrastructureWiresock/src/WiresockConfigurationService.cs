@@ -43,7 +43,7 @@ public sealed class WiresockConfigurationService : IWiresockConfigurationService
         // Development mode bypasses the safety validator and BuildConfiguration, so launcher
         // exclusion and DisallowedApps are not enforced. The file is used in place rather than
         // copied to the temp folder.
-        if (runtimeOptions.Mode == TunnelConfigurationMode.DevelopmentConfigFile)
+        if (runtimeOptions.Mode == TunnelConfigurationMode.Development)
         {
             return await UseDevelopmentConfigurationAsync(runtimeOptions, cancellationToken);
         }

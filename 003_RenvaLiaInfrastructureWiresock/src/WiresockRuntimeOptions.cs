@@ -4,7 +4,7 @@ namespace RenvaLia.Infrastructure.Wiresock;
 
 public sealed record WiresockRuntimeOptions
 {
-    public TunnelConfigurationMode Mode { get; init; } = TunnelConfigurationMode.GeneratedFromBackend;
+    public TunnelConfigurationMode Mode { get; init; } = TunnelConfigurationMode.Production;
 
     /// <summary>
     /// The %AppData% token is stored unexpanded.

@@ -131,7 +131,17 @@ internal static class RenvaLiaBootstrapper
 
     private static void CreateShortcut(string shortcutPath, string launcherPath)
     {
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type shellType;
+        try
+        {
+            shellType = Type.GetTypeFromProgID("WScript.Shell");
+        }
+        catch (NotImplementedException)
+        {
+            // Mono has no COM and throws here where .NET Framework returns null.
+            shellType = null;
+        }
+
         // Without WScript.Shell, shortcuts are skipped silently and the launcher still starts.
         if (shellType == null)
             return;

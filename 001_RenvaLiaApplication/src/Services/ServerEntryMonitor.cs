@@ -155,7 +155,7 @@ public sealed class ServerEntryMonitor : IServerEntryMonitor
         {
             await Task.Delay(_intervals.OnlinePollInterval, _timeProvider, cancellationToken);
             var status = await _onlinePlayersService.GetPlayerStatusAsync(userId, cancellationToken);
-            // Only Offline ends the online phase; Unknown keeps the player treated as online.
+            // Only Offline ends the online phase; Unavailable keeps the player treated as online.
             if (status == OnlinePlayerStatus.Offline)
             {
                 return status;
@@ -163,7 +163,7 @@ public sealed class ServerEntryMonitor : IServerEntryMonitor
         }
 
         // Reached only on cancellation; the loop in RunAsync then exits.
-        return OnlinePlayerStatus.Unknown;
+        return OnlinePlayerStatus.Unavailable;
     }
 
     private async Task RunCountdownDisplayAsync(

@@ -1,0 +1,7 @@
+namespace RenvaLia.Application.DTOs;
+
+public enum ServerEntryMonitorPhase
+{
+    WaitingForEntry,
+    Online
+}

@@ -1,0 +1,9 @@
+using RenvaLia.Core.Models;
+using RenvaLia.Core.Validation;
+
+namespace RenvaLia.Application.Interfaces;
+
+public interface ITunnelSafetyValidator
+{
+    TunnelSafetyValidationResult Validate(LauncherConfiguration configuration);
+}

@@ -1,0 +1,9 @@
+using RenvaLia.Application.DTOs;
+using RenvaLia.Core.Models;
+
+namespace RenvaLia.Application.Interfaces;
+
+public interface IWiresockConfigurationService
+{
+    Task<GeneratedTunnelConfiguration> GenerateAsync(LauncherConfiguration configuration, CancellationToken cancellationToken);
+}

@@ -1,0 +1,3 @@
+namespace RenvaLia.Core.Validation;
+
+public sealed record TunnelSafetyIssue(string Code, string Message);
