@@ -11,7 +11,7 @@ public sealed class AppStorageService : IAppStorageService
     private readonly string _rootDirectory;
 
     public AppStorageService()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RenvaLiaLauncher"))
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RenvaLiaLauncher"))
     {
     }
 
