@@ -56,9 +56,11 @@ public sealed class ServerEntryMonitorTests : IOnlinePlayersService
     private readonly FakeTimeProvider _time = new();
     private readonly ConcurrentQueue<ServerEntryMonitorSnapshot> _snapshots = new();
     private volatile bool _online;
+    private volatile bool _failing;
 
     public Task<OnlinePlayerStatus> GetPlayerStatusAsync(string userId, CancellationToken cancellationToken) =>
-        Task.FromResult(_online ? OnlinePlayerStatus.Online : OnlinePlayerStatus.Offline);
+        _failing ? throw new InvalidOperationException("lookup failed")
+            : Task.FromResult(_online ? OnlinePlayerStatus.Online : OnlinePlayerStatus.Offline);
 
     private Task<ServerEntryMonitorResult> Run(TimeSpan entryTimeout, CancellationToken cancellationToken) =>
         new ServerEntryMonitor(this, _time, new ServerEntryMonitorIntervals
@@ -113,6 +115,25 @@ public sealed class ServerEntryMonitorTests : IOnlinePlayersService
 
         await cancellation.CancelAsync();
         Assert.Equal(ServerEntryMonitorResult.Cancelled, await run);
+    }
+
+    [Fact]
+    public async Task AFailedLookupWhileWaitingFailsTheRunAndStopsTheCountdown()
+    {
+        var run = Run(TimeSpan.FromSeconds(30), default);
+        await AdvanceUntil(() => _snapshots.Count > 1);
+
+        _failing = true;
+        await AdvanceUntil(() => run.IsCompleted);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => run);
+        var count = _snapshots.Count;
+        for (var step = 0; step < 3; step++)
+        {
+            _time.Advance(Second);
+            await Task.Delay(20);
+        }
+
+        Assert.Equal(count, _snapshots.Count);
     }
 
     [Fact]

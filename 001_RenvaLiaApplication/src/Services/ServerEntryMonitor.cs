@@ -107,13 +107,13 @@ public sealed class ServerEntryMonitor : IServerEntryMonitor
         // here makes RunAsync report Cancelled instead of TimedOut.
         cancellationToken.ThrowIfCancellationRequested();
 
+        // Both phase tasks are stopped and awaited before returning, so no countdown callback runs
+        // after the final zero snapshot, the Online notification or a failed status lookup.
+        await phaseCts.CancelAsync();
+        await IgnorePhaseCancellationAsync(displayTask);
         // Если оба условия завершились почти одновременно, фактический вход в игру
         // важнее: игнорирование события создало бы лишний повторный интервал ожидания.
         var entered = completedTask == onlineTask && await onlineTask;
-        // Both phase tasks are stopped and awaited before returning, so no countdown callback runs
-        // after the final zero snapshot or the Online notification.
-        await phaseCts.CancelAsync();
-        await IgnorePhaseCancellationAsync(displayTask);
         await IgnorePhaseCancellationAsync(onlineTask);
 
         if (entered)
