@@ -34,7 +34,7 @@ public sealed class WindowsApplicationElevationService : IApplicationElevationSe
         try
         {
             _logger.LogInformation("Requesting UAC elevation for launcher. Executable={ExecutablePath}, StartTunnelAfterElevation={StartTunnelAfterElevation}.",executablePath,startTunnelAfterElevation);
-            var process=Process.Start(startInfo);
+            using var process=Process.Start(startInfo);
             // With shell execute, Process.Start may return null even when no exception is thrown,
             // so null is reported as not started.
             return Task.FromResult(new ElevationLaunchResult{Started=process is not null,ErrorMessage=process is null?"Windows did not start the elevated launcher process.":null});

@@ -258,7 +258,7 @@ public sealed class WiresockInstallationLocator
                 {
                     // The part after the first comma is an icon index;
                     // "C:\X\wiresock-client.exe,0" becomes "C:\X\wiresock-client.exe".
-                    yield return displayIcon.Trim('"').Split(',', 2)[0];
+                    yield return displayIcon.Split(',', 2)[0].Trim('"');
                 }
             }
         }

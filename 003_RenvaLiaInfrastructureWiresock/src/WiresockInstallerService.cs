@@ -52,7 +52,7 @@ public sealed class WiresockInstallerService : IWiresockInstallerService
 
         // The task completes once the installer starts. Nothing waits for it to finish or checks
         // its exit code.
-        System.Diagnostics.Process.Start(startInfo);
+        System.Diagnostics.Process.Start(startInfo)?.Dispose();
         return Task.CompletedTask;
     }
 
