@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 internal static class RenvaLiaBootstrapper
@@ -181,7 +182,9 @@ internal static class RenvaLiaBootstrapper
         if (argument.IndexOfAny(new[] { ' ', '"' }) < 0)
             return argument;
 
-        // For example, a"b becomes "a\"b", and a b becomes "a b".
-        return "\"" + argument.Replace("\"", "\\\"") + "\"";
+        // Backslashes before a quote or at the end are doubled so they stay literal. For example,
+        // a"b becomes "a\"b", a b\ becomes "a b\\", and a b becomes "a b".
+        string escaped = Regex.Replace(argument, @"(\\*)""", @"$1$1\""");
+        return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
     }
 }
