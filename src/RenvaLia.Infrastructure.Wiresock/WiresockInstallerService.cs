@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using RenvaLia.Application.Interfaces;
 using RenvaLia.Core.Enums;
@@ -44,7 +44,7 @@ public sealed class WiresockInstallerService : IWiresockInstallerService
 
         // .msi files cannot be executed directly with Process.Start unless we use UseShellExecute = true
         // which allows Windows to launch the registered msiexec.exe handler.
-        var startInfo = new System.Diagnostics.ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = installerPath,
             UseShellExecute = true
@@ -52,7 +52,7 @@ public sealed class WiresockInstallerService : IWiresockInstallerService
 
         // The task completes once the installer starts. Nothing waits for it to finish or checks
         // its exit code.
-        System.Diagnostics.Process.Start(startInfo)?.Dispose();
+        Process.Start(startInfo)?.Dispose();
         return Task.CompletedTask;
     }
 
@@ -106,8 +106,7 @@ public sealed class WiresockInstallerService : IWiresockInstallerService
         var tempDir = Path.Combine(Path.GetTempPath(), "RenvaLiaLauncher", "Prerequisites");
         var tempFilePath = Path.Combine(tempDir, InstallerFileName);
 
-        var assemblies = AppDomain.CurrentDomain.GetAssemblies();
-        foreach (var assembly in assemblies)
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             var resourceName = assembly.GetManifestResourceNames()
                 .FirstOrDefault(name => name.EndsWith(InstallerFileName, StringComparison.OrdinalIgnoreCase));

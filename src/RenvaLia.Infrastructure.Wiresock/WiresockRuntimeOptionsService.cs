@@ -144,8 +144,7 @@ public sealed class WiresockRuntimeOptionsService
             };
         }
 
-        var mode = options.Mode;
-        if (mode == TunnelConfigurationMode.DevelopmentConfig &&
+        if (options.Mode == TunnelConfigurationMode.DevelopmentConfig &&
             IsDefaultDevelopmentPath(options.DevelopmentConfigPath))
         {
             return new WiresockRuntimeOptions
@@ -159,7 +158,7 @@ public sealed class WiresockRuntimeOptionsService
 
         // Only this exact combination (info, no virtual adapter, no network lock, 12 seconds) is
         // replaced wholesale with current defaults. Any single difference keeps the stored values.
-        if (mode == TunnelConfigurationMode.ServerProfile &&
+        if (options.Mode == TunnelConfigurationMode.ServerProfile &&
             string.Equals(options.LogLevel, "info", StringComparison.OrdinalIgnoreCase) &&
             !options.UseVirtualAdapter &&
             !options.NetworkLockEnabled &&

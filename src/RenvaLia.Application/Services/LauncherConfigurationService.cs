@@ -7,7 +7,7 @@ public sealed class LauncherConfigurationService(
     IUserSessionService userSessionService,
     IApiClientService apiClientService) : ILauncherConfigurationService
 {
-    private RenvaLia.Core.Models.LauncherConfiguration? _cachedConfiguration;
+    private LauncherConfiguration? _cachedConfiguration;
     private string? _cachedAccessToken;
 
     public async Task<LauncherConfiguration> GetCurrentConfigurationAsync(

@@ -99,7 +99,7 @@ public sealed class TablerIcon : Control
 
         // StrokeThickness is in control units; dividing by scale cancels the scale transform
         // so the visual weight stays constant across control sizes.
-        var pen = new System.Windows.Media.Pen(Foreground, StrokeThickness / scale)
+        var pen = new Pen(Foreground, StrokeThickness / scale)
         {
             StartLineCap = PenLineCap.Round,
             EndLineCap = PenLineCap.Round,
