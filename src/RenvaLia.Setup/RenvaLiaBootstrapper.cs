@@ -22,7 +22,6 @@ internal static class RenvaLiaBootstrapper
     private static readonly string[] LegacyShortcutNames = new[]
     {
         "RenvaLia.Launcher.UI.lnk",
-        "RenvaLia Launcher.lnk",
         "RenvaLia Launcher.lnk"
     };
 
