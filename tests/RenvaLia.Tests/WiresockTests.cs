@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging.Abstractions;
 using RenvaLia.Application.Services;
+using RenvaLia.Core.Enums;
 using RenvaLia.Core.Models;
 using RenvaLia.Infrastructure.Wiresock;
 
@@ -124,13 +126,13 @@ public sealed class WiresockTests : IDisposable
         Assert.Equal(new WiresockRuntimeOptions { UseVirtualAdapter = true }, migrated);
         Assert.Equal(migrated, JsonSerializer.Deserialize<WiresockRuntimeOptions>(
             (await _storage.ReadTextAsync("wiresock/runtime-options.json", default))!,
-            new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } }));
+            new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } }));
 
         await WriteOptions("""{"mode":"ServerProfile","logLevel":"INFO"}""");
         Assert.Equal(new WiresockRuntimeOptions(), await _options.GetOptionsAsync(default));
 
         await WriteOptions("""{"mode":"ServerProfile","logLevel":"info","startupTimeoutSeconds":13}""");
-        Assert.Equal(Core.Enums.TunnelConfigurationMode.ServerProfile, (await _options.GetOptionsAsync(default)).Mode);
+        Assert.Equal(TunnelConfigurationMode.ServerProfile, (await _options.GetOptionsAsync(default)).Mode);
     }
 
     [Fact]
